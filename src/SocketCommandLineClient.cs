@@ -131,6 +131,15 @@ namespace ClientSoc
                 catch
                 {
                     ao.WorkingSocket.Close();
+                    serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    isReceived = true;
+                    return;
+                }
+                if (recBytes == 0)
+                {
+                    // VSIM closed the connection.
+                    ao.WorkingSocket.Close();
+                    serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     isReceived = true;
                     return;
                 }
@@ -152,6 +161,7 @@ namespace ClientSoc
                 catch
                 {
                     ao.WorkingSocket.Close();
+                    serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 }
             }
             catch(Exception ex){

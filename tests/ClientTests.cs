@@ -54,6 +54,7 @@ namespace ClientSoc.Tests
 			{
 				if (!process.HasExited)
 					process.Kill (true);
+				process.WaitForExit ();
 			}
 		}
 
@@ -110,6 +111,11 @@ namespace ClientSoc.Tests
 				using (Run vsim = StandIn ()) {
 					client.Type ("run");
 					client.WaitFor ("VSIM: run done");
+				}
+				// VSIM has gone away: the client lets the closed connection go and connects anew for the next command.
+				using (Run vsim = StandIn ()) {
+					client.Type ("stop");
+					client.WaitFor ("VSIM: stop done");
 					client.Type ("exit");
 					client.WaitForEnd ();
 				}
