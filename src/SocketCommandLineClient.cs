@@ -130,14 +130,11 @@ namespace ClientSoc
                 }
                 catch
                 {
-                    ao.WorkingSocket.Close();
-                    serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    isReceived = true;
-                    return;
+                    recBytes = 0;
                 }
                 if (recBytes == 0)
                 {
-                    // VSIM closed the connection.
+                    // A receive error, or VSIM closed the connection.
                     ao.WorkingSocket.Close();
                     serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     isReceived = true;
