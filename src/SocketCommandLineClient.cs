@@ -153,7 +153,7 @@ namespace ClientSoc
                 ao.ClearBuffer();
                 try
                 {
-                    ao.WorkingSocket.BeginReceive(ao.Buffer, 0, 4096, SocketFlags.None, ReceiveData, ao);
+                    ao.WorkingSocket.BeginReceive(ao.Buffer, 0, ao.BufferSize, SocketFlags.None, ReceiveData, ao);
                 }
                 catch
                 {
