@@ -172,9 +172,6 @@ namespace ClientSoc
 		{
             try
             {
-            	IPEndPoint iep =(IPEndPoint)serverSocket.LocalEndPoint;
-            	string ip = iep.Address.ToString();
-
 	           byte[] msg = Encoding.UTF8.GetBytes ( message);
 	           serverSocket.Send(msg);
             }
@@ -188,8 +185,6 @@ namespace ClientSoc
 		{
 			try
 			{
-				string fileName= string.Empty;
-				string fileName2 =string.Empty;
 				string str="";
 				initfunc();
 				while(true){
